@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace CountrySwitch
+{
+    public partial class App : Application
+    {
+    }
+}
