@@ -71,7 +71,8 @@ namespace CountrySwitch
 					if (idx < 0)
 					{
 						idx = commandLine.IndexOf(".lnk2 ", StringComparison.InvariantCultureIgnoreCase);
-						exeLength = 5;
+						if (idx >= 0)
+							exeLength = 5;
 
 					}
 					if (idx < 0)
@@ -88,43 +89,10 @@ namespace CountrySwitch
 					
 					if (!Config.DisableUserScriptForAppStarterMode)
 					{
-						try
-						{
-							LogWriter.Info("Starting the PowerShell script CountrySwitch-App.ps1");
-							var path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-							var processInfo = new System.Diagnostics.ProcessStartInfo();
-
-							processInfo.FileName = "powershell.exe";
-							// Each value is quoted for the Windows command-line parser so that
-							// spaces, quotes and trailing backslashes reach the script intact.
-							string psArg = "-ExecutionPolicy ByPass -File " + QuoteArgument(path + @"\CountrySwitch-App.ps1") + " -languageTag " + QuoteArgument(CurrentLanguage) + " -appCommandline " + QuoteArgument(commandLine) + " -appWorkingDir " + QuoteArgument(appWorkingDir) + " -appParameter " + QuoteArgument(appParameter) + " -appExecutable " + QuoteArgument(appExe);
-							processInfo.Arguments = psArg;
-
-							processInfo.RedirectStandardOutput = true;
-							processInfo.UseShellExecute = false;
-							processInfo.CreateNoWindow = true;
-
-							var exeProcess = new System.Diagnostics.Process();
-							exeProcess.StartInfo = processInfo;
-							exeProcess.Start();
-
-							// Blocks until the per-language script ends, so its settings are in
-							// place before the application starts; a failing script is only logged
-							// and the application still starts.
-							exeProcess.WaitForExit();
-
-							var exitCode = exeProcess.ExitCode;
-							if (exitCode == 0)
-								LogWriter.Info($"The PowerShell script CountrySwitch-App.ps1 terminates with exit code {exitCode}");
-							else
-								LogWriter.Warning($"The PowerShell script CountrySwitch-App.ps1 terminates with exit code {exitCode}");
-
-						}
-						catch (Exception e)
-						{
-							LogWriter.Warning("Starting the PowerShell script CountrySwitch-App.ps1 failed: " + e.Message);
-
-						}
+						// Blocks until the per-language script ends, so its settings are in
+						// place before the application starts; a failing script is only logged
+						// and the application still starts.
+						RunScript("CountrySwitch-App.ps1", " -languageTag " + QuoteArgument(CurrentLanguage) + " -appCommandline " + QuoteArgument(commandLine) + " -appWorkingDir " + QuoteArgument(appWorkingDir) + " -appParameter " + QuoteArgument(appParameter) + " -appExecutable " + QuoteArgument(appExe));
 					}
 					var proc = new System.Diagnostics.Process();
 					proc.StartInfo = new System.Diagnostics.ProcessStartInfo
@@ -327,11 +295,53 @@ namespace CountrySwitch
 
 
 		/// <summary>
+		/// Runs a PowerShell script from the program's folder through powershell.exe with the given,
+		/// already quoted parameters and waits for it to end; a failure is only logged.
+		/// </summary>
+		internal static void RunScript(string scriptName, string scriptParameters)
+		{
+			try
+			{
+				LogWriter.Info("Starting the PowerShell script " + scriptName);
+				var path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+				var processInfo = new System.Diagnostics.ProcessStartInfo();
+
+				processInfo.FileName = "powershell.exe";
+				// Each value is quoted for the Windows command-line parser so that
+				// spaces, quotes and trailing backslashes reach the script intact.
+				string psArg = "-ExecutionPolicy ByPass -File " + QuoteArgument(path + @"\" + scriptName) + scriptParameters;
+				processInfo.Arguments = psArg;
+
+				processInfo.RedirectStandardOutput = true;
+				processInfo.UseShellExecute = false;
+				processInfo.CreateNoWindow = true;
+
+				var exeProcess = new System.Diagnostics.Process();
+				exeProcess.StartInfo = processInfo;
+				exeProcess.Start();
+				exeProcess.WaitForExit();
+
+				var exitCode = exeProcess.ExitCode;
+				if (exitCode == 0)
+					LogWriter.Info($"The PowerShell script {scriptName} terminates with exit code {exitCode}");
+				else
+					LogWriter.Warning($"The PowerShell script {scriptName} terminates with exit code {exitCode}");
+
+			}
+			catch (Exception e)
+			{
+				LogWriter.Warning($"Starting the PowerShell script {scriptName} failed: " + e.Message);
+
+			}
+		}
+
+
+		/// <summary>
 		/// Quotes one argument for the Windows command-line parser: backslashes are doubled only
 		/// before a quote or the closing quote. Examples: C:\dir\ becomes "C:\dir\\", and a"b
 		/// becomes "a\"b". Null is treated as empty and gives "".
 		/// </summary>
-		static string QuoteArgument(string value)
+		internal static string QuoteArgument(string value)
 		{
 			var sb = new StringBuilder("\"");
 			int backslashes = 0;
