@@ -41,36 +41,22 @@ namespace CountrySwitch.Tests
 		}
 
 		[Fact]
-		public void PolicyValuesOverrideDefaults()
+		public void PolicyValuesOverrideDefaultsUntilAMistypedValue()
 		{
 			using (var key = Registry.LocalMachine.CreateSubKey(PolicyKey))
 			{
 				key.SetValue("Enabled", 0, RegistryValueKind.DWord);
 				key.SetValue("LogoffUserAfterSelectingSameLanguage", 1, RegistryValueKind.DWord);
+				key.SetValue("RunUserScriptAfterSelectingLanguage", "no", RegistryValueKind.String);
+				key.SetValue("DisableUserScriptForAppStarterMode", 1, RegistryValueKind.DWord);
 			}
 
 			Config.GetConfiguration();
 
 			Assert.False(Config.Enabled);
 			Assert.True(Config.LogoffUserAfterSelectingSameLanguage);
-			Assert.True(Config.ExitOnSingleLanguage);
-		}
-
-		[Fact]
-		public void MistypedPolicyValueEndsReading()
-		{
-			using (var key = Registry.LocalMachine.CreateSubKey(PolicyKey))
-			{
-				key.SetValue("Enabled", 0, RegistryValueKind.DWord);
-				key.SetValue("ExitOnSingleLanguage", "no", RegistryValueKind.String);
-				key.SetValue("RunUserScriptAfterSelectingLanguage", 0, RegistryValueKind.DWord);
-			}
-
-			Config.GetConfiguration();
-
-			Assert.False(Config.Enabled);
-			Assert.True(Config.ExitOnSingleLanguage);
 			Assert.True(Config.RunUserScriptAfterSelectingLanguage);
+			Assert.False(Config.DisableUserScriptForAppStarterMode);
 		}
 
 		[Fact]

@@ -7,6 +7,7 @@ namespace CountrySwitch.Tests
 	public class LogWriterTests : IDisposable
 	{
 		readonly string logPath = LogWriter.FilePath;
+		readonly int maxFileSize = LogWriter.MaxFileSize;
 		readonly string folder = Path.Combine(Path.GetTempPath(), "CountrySwitchTests", Guid.NewGuid().ToString());
 
 		public LogWriterTests()
@@ -17,7 +18,7 @@ namespace CountrySwitch.Tests
 		public void Dispose()
 		{
 			LogWriter.FilePath = logPath;
-			LogWriter.MaxFileSize = 10000000;
+			LogWriter.MaxFileSize = maxFileSize;
 			Directory.Delete(folder, true);
 		}
 
