@@ -64,6 +64,7 @@ namespace CountrySwitch
 				{
 					LogWriter.Info("Cannot read configuration from registry, using default values: " + e.Message);
 				}
+				hkcu.Close();
 			}
 			else
 			{
@@ -89,20 +90,22 @@ namespace CountrySwitch
 
 			try
 			{
-				RegistryKey hkcu = Registry.LocalMachine.OpenSubKey(RegKeyPolicyBase, RegistryKeyPermissionCheck.ReadWriteSubTree) ?? Registry.LocalMachine.CreateSubKey(RegKeyPolicyBase, RegistryKeyPermissionCheck.ReadWriteSubTree);
-				foreach (PropertyInfo propInfo in myPropertyInfo)
+				using (RegistryKey hkcu = Registry.LocalMachine.OpenSubKey(RegKeyPolicyBase, RegistryKeyPermissionCheck.ReadWriteSubTree) ?? Registry.LocalMachine.CreateSubKey(RegKeyPolicyBase, RegistryKeyPermissionCheck.ReadWriteSubTree))
 				{
-					if (propInfo.PropertyType == typeof(string))
+					foreach (PropertyInfo propInfo in myPropertyInfo)
 					{
-						hkcu.SetValue(propInfo.Name, propInfo.GetValue(typeof(string)), RegistryValueKind.String);
-					}
-					else if (propInfo.PropertyType == typeof(bool))
-					{
-						hkcu.SetValue(propInfo.Name, (bool)propInfo.GetValue(typeof(bool)) ? 1 : 0, RegistryValueKind.DWord);
-					}
-					else
-					{
-						hkcu.SetValue(propInfo.Name, (int)propInfo.GetValue(typeof(Int32)), RegistryValueKind.DWord);
+						if (propInfo.PropertyType == typeof(string))
+						{
+							hkcu.SetValue(propInfo.Name, propInfo.GetValue(typeof(string)), RegistryValueKind.String);
+						}
+						else if (propInfo.PropertyType == typeof(bool))
+						{
+							hkcu.SetValue(propInfo.Name, (bool)propInfo.GetValue(typeof(bool)) ? 1 : 0, RegistryValueKind.DWord);
+						}
+						else
+						{
+							hkcu.SetValue(propInfo.Name, (int)propInfo.GetValue(typeof(Int32)), RegistryValueKind.DWord);
+						}
 					}
 				}
 				
@@ -125,25 +128,27 @@ namespace CountrySwitch
             try
             {
 				
-				RegistryKey hkcu = Registry.CurrentUser.OpenSubKey(RegKeyUserBase, RegistryKeyPermissionCheck.ReadWriteSubTree) ?? Registry.CurrentUser.CreateSubKey(RegKeyUserBase, RegistryKeyPermissionCheck.ReadWriteSubTree);
-
-
-				if (value == null)
+				using (RegistryKey hkcu = Registry.CurrentUser.OpenSubKey(RegKeyUserBase, RegistryKeyPermissionCheck.ReadWriteSubTree) ?? Registry.CurrentUser.CreateSubKey(RegKeyUserBase, RegistryKeyPermissionCheck.ReadWriteSubTree))
 				{
-					if (hkcu.GetValue("Completed") is object v)
+
+
+					if (value == null)
 					{
-						return (int)v == 1;
+						if (hkcu.GetValue("Completed") is object v)
+						{
+							return (int)v == 1;
+						}
+						else
+						{
+							return false;
+						}
 					}
 					else
-                    {
-						return false;
-                    }
+					{
+						hkcu.SetValue("Completed", value.Value ? 1 : 0, RegistryValueKind.DWord);
+						return value.Value;
+					}
 				}
-				else
-                {
-					hkcu.SetValue("Completed", value.Value ? 1 : 0, RegistryValueKind.DWord);
-					return value.Value;
-                }
 			}
 			catch (Exception e)
 			{

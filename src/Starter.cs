@@ -102,6 +102,7 @@ namespace CountrySwitch
 						FileName = appPath
 					};
 					proc.Start();
+					proc.Dispose();
 
 					// This process stays alive for 3 seconds after starting the application and
 					// then exits.
@@ -218,6 +219,7 @@ namespace CountrySwitch
 			}
 
 			// Read installed language
+			ps.Dispose();
 			ps = PowerShell.Create();
 			// The first result is expected to be the whole collection of installed languages; each
 			// entry exposes LanguagePacks and LanguageId as fields rather than properties.
@@ -241,6 +243,7 @@ namespace CountrySwitch
 
 				}
 			}
+			ps.Dispose();
 
 
 
@@ -319,9 +322,12 @@ namespace CountrySwitch
 				var exeProcess = new System.Diagnostics.Process();
 				exeProcess.StartInfo = processInfo;
 				exeProcess.Start();
+				// The output is read to its end, or a script that fills the pipe would never end.
+				exeProcess.StandardOutput.ReadToEnd();
 				exeProcess.WaitForExit();
 
 				var exitCode = exeProcess.ExitCode;
+				exeProcess.Dispose();
 				if (exitCode == 0)
 					LogWriter.Info($"The PowerShell script {scriptName} terminates with exit code {exitCode}");
 				else
@@ -403,6 +409,9 @@ namespace CountrySwitch
 		{
 
 			List<object> list = new List<object>();
+			// A null property value or element adds nothing.
+			if (obj == null)
+				return list;
 
 
 			if (obj is IEnumerable<dynamic> newObjectList)
