@@ -35,14 +35,14 @@ namespace CountrySwitch
 			PropertyInfo[] myPropertyInfo = typeof(Config).GetProperties();
 
 			// Read from Policy
-			RegistryKey hkcu = Registry.LocalMachine.OpenSubKey(RegKeyPolicyBase, false);
-			if (hkcu != null)
+			RegistryKey hklm = Registry.LocalMachine.OpenSubKey(RegKeyPolicyBase, false);
+			if (hklm != null)
 			{
 				try
 				{
 					foreach (PropertyInfo propInfo in myPropertyInfo)
 					{
-						if (hkcu.GetValue(propInfo.Name) is object regValue)
+						if (hklm.GetValue(propInfo.Name) is object regValue)
 						{
 
 							if (regValue.GetType() == typeof(string))
@@ -64,7 +64,7 @@ namespace CountrySwitch
 				{
 					LogWriter.Info("Cannot read configuration from registry, using default values: " + e.Message);
 				}
-				hkcu.Close();
+				hklm.Close();
 			}
 			else
 			{
@@ -90,21 +90,21 @@ namespace CountrySwitch
 
 			try
 			{
-				using (RegistryKey hkcu = Registry.LocalMachine.OpenSubKey(RegKeyPolicyBase, RegistryKeyPermissionCheck.ReadWriteSubTree) ?? Registry.LocalMachine.CreateSubKey(RegKeyPolicyBase, RegistryKeyPermissionCheck.ReadWriteSubTree))
+				using (RegistryKey hklm = Registry.LocalMachine.OpenSubKey(RegKeyPolicyBase, RegistryKeyPermissionCheck.ReadWriteSubTree) ?? Registry.LocalMachine.CreateSubKey(RegKeyPolicyBase, RegistryKeyPermissionCheck.ReadWriteSubTree))
 				{
 					foreach (PropertyInfo propInfo in myPropertyInfo)
 					{
 						if (propInfo.PropertyType == typeof(string))
 						{
-							hkcu.SetValue(propInfo.Name, propInfo.GetValue(typeof(string)), RegistryValueKind.String);
+							hklm.SetValue(propInfo.Name, propInfo.GetValue(typeof(string)), RegistryValueKind.String);
 						}
 						else if (propInfo.PropertyType == typeof(bool))
 						{
-							hkcu.SetValue(propInfo.Name, (bool)propInfo.GetValue(typeof(bool)) ? 1 : 0, RegistryValueKind.DWord);
+							hklm.SetValue(propInfo.Name, (bool)propInfo.GetValue(typeof(bool)) ? 1 : 0, RegistryValueKind.DWord);
 						}
 						else
 						{
-							hkcu.SetValue(propInfo.Name, (int)propInfo.GetValue(typeof(Int32)), RegistryValueKind.DWord);
+							hklm.SetValue(propInfo.Name, (int)propInfo.GetValue(typeof(Int32)), RegistryValueKind.DWord);
 						}
 					}
 				}
