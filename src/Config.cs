@@ -47,15 +47,15 @@ namespace CountrySwitch
 
 							if (regValue.GetType() == typeof(string))
 							{
-								propInfo.SetValue(typeof(string), regValue);
+								propInfo.SetValue(null, regValue);
 							}
 							else if (propInfo.PropertyType == typeof(bool))
 							{
-								propInfo.SetValue(typeof(bool), (int)regValue == 1);
+								propInfo.SetValue(null, (int)regValue == 1);
 							}
 							else
 							{
-								propInfo.SetValue(typeof(Int32), (int)regValue);
+								propInfo.SetValue(null, (int)regValue);
 							}
 						}
 					}
@@ -74,7 +74,7 @@ namespace CountrySwitch
 			foreach (PropertyInfo propInfo in myPropertyInfo)
 			{
 				
-				LogWriter.Info($"Configuration: {propInfo.Name} = {propInfo.GetValue(propInfo.PropertyType)}");
+				LogWriter.Info($"Configuration: {propInfo.Name} = {propInfo.GetValue(null)}");
 			}
 		}
 
@@ -96,15 +96,15 @@ namespace CountrySwitch
 					{
 						if (propInfo.PropertyType == typeof(string))
 						{
-							hklm.SetValue(propInfo.Name, propInfo.GetValue(typeof(string)), RegistryValueKind.String);
+							hklm.SetValue(propInfo.Name, propInfo.GetValue(null), RegistryValueKind.String);
 						}
 						else if (propInfo.PropertyType == typeof(bool))
 						{
-							hklm.SetValue(propInfo.Name, (bool)propInfo.GetValue(typeof(bool)) ? 1 : 0, RegistryValueKind.DWord);
+							hklm.SetValue(propInfo.Name, (bool)propInfo.GetValue(null) ? 1 : 0, RegistryValueKind.DWord);
 						}
 						else
 						{
-							hklm.SetValue(propInfo.Name, (int)propInfo.GetValue(typeof(Int32)), RegistryValueKind.DWord);
+							hklm.SetValue(propInfo.Name, (int)propInfo.GetValue(null), RegistryValueKind.DWord);
 						}
 					}
 				}
