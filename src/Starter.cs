@@ -372,15 +372,13 @@ namespace CountrySwitch
 		/// Reads a public property by case-insensitive name; returns null for a null object or an
 		/// unknown name.
 		/// </summary>
-		static object GetPropertyByName(object tm, string property)
+		static object GetPropertyByName(object obj, string property)
         {
-			if (tm != null)
+			if (obj != null)
 			{
-				tm.GetType().GetMembers();
-
-				var p = tm.GetType().GetProperties().FirstOrDefault(n => string.Equals(n.Name, property, StringComparison.InvariantCultureIgnoreCase));
+				var p = obj.GetType().GetProperties().FirstOrDefault(n => string.Equals(n.Name, property, StringComparison.InvariantCultureIgnoreCase));
 				if (p != null)
-					return p.GetValue(tm);
+					return p.GetValue(obj);
 			}
 			return null;
 		}
@@ -389,13 +387,13 @@ namespace CountrySwitch
 		/// <summary>
 		/// Same lookup for public fields.
 		/// </summary>
-		static object GetFieldByName(object tm, string property)
+		static object GetFieldByName(object obj, string field)
 		{
-			if (tm != null)
+			if (obj != null)
 			{
-				var p = tm.GetType().GetFields().FirstOrDefault(n => string.Equals(n.Name, property, StringComparison.InvariantCultureIgnoreCase));
-				if (p != null)
-					return p.GetValue(tm);
+				var f = obj.GetType().GetFields().FirstOrDefault(n => string.Equals(n.Name, field, StringComparison.InvariantCultureIgnoreCase));
+				if (f != null)
+					return f.GetValue(obj);
 			}
 			return null;
 		}
