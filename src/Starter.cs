@@ -29,7 +29,7 @@ namespace CountrySwitch
         [STAThread]
 		static void Main(string[] args)
 		{
-			// Read preferenced via policy
+			// Read preferences via policy
 			Config.GetConfiguration();
 
             // Parse cmdline
@@ -124,8 +124,6 @@ namespace CountrySwitch
 				{
 					string commonStartupFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonStartup);
 					string shortcutLocation = Path.Combine(commonStartupFolder, "Country Switch.lnk");
-					string link = Assembly.GetExecutingAssembly().Location;
-
 					var assemblyLocation = Assembly.GetExecutingAssembly().Location;
 
 					// Creates a shortcut in the all-users Startup folder that runs this executable
@@ -134,8 +132,8 @@ namespace CountrySwitch
 					IWshRuntimeLibrary.IWshShortcut shortcut = (IWshRuntimeLibrary.IWshShortcut)shell.CreateShortcut(shortcutLocation);
 
 					
-					shortcut.TargetPath = link;
-					shortcut.WorkingDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+					shortcut.TargetPath = assemblyLocation;
+					shortcut.WorkingDirectory = Path.GetDirectoryName(assemblyLocation);
 					shortcut.IconLocation = assemblyLocation;
 					shortcut.Arguments = "/RunOnce";
 
@@ -165,7 +163,7 @@ namespace CountrySwitch
 					try
 					{
 						// A missing shortcut or a failed delete is ignored.
-						File.Delete(Path.Combine(commonStartupFolder, "Country Switch.lnk"));
+						File.Delete(shortcutLocation);
 					}
 					catch (Exception)
 					{
@@ -224,7 +222,6 @@ namespace CountrySwitch
 			// The first result is expected to be the whole collection of installed languages; each
 			// entry exposes LanguagePacks and LanguageId as fields rather than properties.
 			var installedLanguages = ps.AddCommand("Get-InstalledLanguage").Invoke()[0].BaseObject;
-			var unknown = new List<object>();
 
 
 			var lpLanguages = new List<string>();
@@ -247,7 +244,7 @@ namespace CountrySwitch
 
 
 
-			foreach (var language in (lpLanguages ?? new List<string>()).OrderBy(n => n))
+			foreach (var language in lpLanguages.OrderBy(n => n))
 			{
 				// If Languages.json lists a tag twice, the first entry wins; installed languages
 				// not listed there are skipped.
