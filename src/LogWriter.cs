@@ -53,18 +53,6 @@ namespace CountrySwitch
 			timeStamp += category.PadRight(13);
 			var sValue = timeStamp + message;
 			var sSpaces = "";
-			foreach (var sLine in sValue.Split('\n'))
-			{
-				try
-				{
-					sSpaces = "".PadRight(0);
-				}
-				catch (Exception)
-				{
-				}
-
-
-			}
 
 			try
 			{
